@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -70,7 +71,7 @@ namespace SystemCleaner.Tests
         }
 
         [Fact]
-        public void Clean_Prefetch_RemovesAllOrLogsMissingFolder()
+        public void Clean_Prefetch_RemovesAllOrLogsMissingOrUnreadableFolder()
         {
             RunForm(form =>
             {
@@ -88,8 +89,25 @@ namespace SystemCleaner.Tests
                 Assert.Equal(new[] { "عملية مكتملة: تم تنظيف النظام بنجاح!\nالعناصر المحذوفة: 2" }, boxes);
                 Assert.Equal(100, Field<ProgressBar>(form, "progressBar").Value);
                 Assert.Equal("اكتمل التنظيف", Status(form));
+
+                // مجلد لا يُسمح بسرده لمستخدم عادي (دون صلاحيات المسؤول): يُسجَّل الخطأ ويكتمل التنظيف
+                MakePrefetch();
+                chmod(prefetch, 0);
+                seteuid(65534); // root يتجاوز الأذونات، فيعمل التنظيف كالمستخدم nobody
+                try { Click(form, "🔄 بدء التنظيف"); }
+                finally { seteuid(0); chmod(prefetch, 0x1ed); }
+                Assert.Contains("❌ فشل في تنظيف ملفات Prefetch: ", Log(form));
+                Assert.Equal("عملية مكتملة: تم تنظيف النظام بنجاح!\nالعناصر المحذوفة: 0", boxes.Last());
+                Assert.Equal("اكتمل التنظيف", Status(form));
+                Assert.Equal(2, Directory.GetFileSystemEntries(prefetch).Length);
             });
         }
+
+        [DllImport("libc")]
+        private static extern int chmod(string path, uint mode);
+
+        [DllImport("libc")]
+        private static extern int seteuid(uint euid);
 
         [Fact]
         public void Clean_BrowserCaches_RemovesFirefoxChromeAndEdgeCaches()
@@ -145,7 +163,7 @@ namespace SystemCleaner.Tests
         {
             RunForm(form =>
             {
-                Click(form, "⚡ تسريع النظام");
+                Assert.True(Click(form, "⚡ تسريع النظام"), "تجمدت النافذة حتى انتهى التسريع");
                 Assert.Contains("🔄 تم إعادة تشغيل مستكشف Windows", Log(form));
                 foreach (string command in new[] { "ipconfig /flushdns", "netsh int ip reset", "powercfg /h off",
                     "bcdedit /set {current} bootmenupolicy legacy", "fsutil behavior set memoryusage 2" })
@@ -216,16 +234,19 @@ namespace SystemCleaner.Tests
             if (failure != null) throw new Exception("فشل الاختبار", failure);
         }
 
-        // ينقر الزر ثم يضخ الرسائل حتى تنتهي المهمة (يعود الزر مفعلاً ويُغلق صندوق رسالتها)
-        private void Click(Form form, string text)
+        // ينقر الزر ثم يضخ الرسائل حتى تنتهي المهمة (يعود الزر مفعلاً ويُغلق صندوق رسالتها)؛
+        // يعيد true إن عاد النقر والمهمة ما زالت تعمل والزر معطّل، أي لم تتجمد النافذة
+        private bool Click(Form form, string text)
         {
             Button button = Find<Button>(form, text);
             int seen = boxes.Count;
             button.PerformClick();
+            bool busy = !button.Enabled;
             var watch = Stopwatch.StartNew();
             while ((!button.Enabled || boxes.Count == seen) && watch.Elapsed < TimeSpan.FromSeconds(60))
                 Application.DoEvents();
             Assert.True(button.Enabled && boxes.Count > seen, "لم تنته المهمة: " + text + "\n" + Log(form));
+            return busy;
         }
 
         // يلغي كل الخيارات بزرها ثم يحدد المعطاة فقط

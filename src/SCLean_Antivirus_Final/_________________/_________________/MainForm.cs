@@ -314,7 +314,7 @@ namespace منظف_النظام
             }
         }
 
-        private void BtnOptimize_Click(object sender, EventArgs e)
+        private async void BtnOptimize_Click(object sender, EventArgs e)
         {
             try
             {
@@ -324,15 +324,19 @@ namespace منظف_النظام
 
                 txtLog.AppendText("\n⚡ بدء عملية تسريع النظام...");
 
-                // إعادة تشغيل مستكشف Windows 
-                RestartExplorer();
+                // خارج خيط الواجهة كي لا تتجمد النافذة أثناء انتظار الأوامر
+                await Task.Run(() =>
+                {
+                    // إعادة تشغيل مستكشف Windows 
+                    RestartExplorer();
 
-                // تحسينات النظام
-                RunCommand("ipconfig /flushdns");
-                RunCommand("netsh int ip reset");
-                RunCommand("powercfg /h off");
-                RunCommand("bcdedit /set {current} bootmenupolicy legacy");
-                RunCommand("fsutil behavior set memoryusage 2");
+                    // تحسينات النظام
+                    RunCommand("ipconfig /flushdns");
+                    RunCommand("netsh int ip reset");
+                    RunCommand("powercfg /h off");
+                    RunCommand("bcdedit /set {current} bootmenupolicy legacy");
+                    RunCommand("fsutil behavior set memoryusage 2");
+                });
 
                 txtLog.AppendText("\n✅ تم تسريع النظام بنجاح!");
                 lblStatus.Text = "اكتمل التسريع";
@@ -380,19 +384,28 @@ namespace منظف_النظام
                 return 0;
             }
 
-            await Task.Run(() =>
+            try
             {
-                foreach (string file in Directory.GetFiles(path))
+                await Task.Run(() =>
                 {
-                    try { File.Delete(file); deleted++; UpdateLog($"🗑️ {Path.GetFileName(file)}"); }
-                    catch { continue; }
-                }
-                foreach (string dir in Directory.GetDirectories(path))
-                {
-                    try { Directory.Delete(dir, true); deleted++; UpdateLog($"🗑️ {Path.GetFileName(dir)}"); }
-                    catch { continue; }
-                }
-            });
+                    foreach (string file in Directory.GetFiles(path))
+                    {
+                        try { File.Delete(file); deleted++; UpdateLog($"🗑️ {Path.GetFileName(file)}"); }
+                        catch { continue; }
+                    }
+                    foreach (string dir in Directory.GetDirectories(path))
+                    {
+                        try { Directory.Delete(dir, true); deleted++; UpdateLog($"🗑️ {Path.GetFileName(dir)}"); }
+                        catch { continue; }
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                // تعذّر سرد المجلد (مثلاً دون صلاحيات المسؤول): يُسجَّل الخطأ وتكمل بقية المهام
+                UpdateLog($"❌ فشل في تنظيف {label}: {ex.Message}");
+                return deleted;
+            }
 
             UpdateLog($"✅ تم تنظيف {label}: {deleted} عنصر");
             return deleted;

@@ -37,8 +37,6 @@ namespace منظف_النظام
 
         [DllImport("Shell32.dll", CharSet = CharSet.Auto)]
         private static extern int SHEmptyRecycleBin(IntPtr hwnd, string pszRootPath, RecycleBinFlags dwFlags);
-
-        private System.ComponentModel.IContainer components = null;
         #endregion
 
         public MainForm()

@@ -5,7 +5,7 @@ namespace SystemCleaner.Properties
     internal class Resources
     {
 
-        public static System.Drawing.Image banner
+        public static Image banner
         {
             get
             {
